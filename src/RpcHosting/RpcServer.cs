@@ -1,0 +1,491 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Serialization;
+
+
+using Logging;
+using TwinCAT.Ads;
+using Serialization2;
+using ClientModels;
+
+
+namespace RpcHosting
+{
+    class RpcServer
+    {
+        private readonly string Tag = "AdsRouterServer";
+
+        private readonly object sync = new object();
+
+        private readonly int listenPort;
+        private readonly Thread threadMonitorStatus;
+        private readonly List<ClientConnection> listClients = new List<ClientConnection>();
+        private int max_waiting_alive_msgs = 10;//若10秒内，没有心跳包，则关闭连接
+
+
+        public RpcServer(int listenPort)
+        {
+            this.listenPort = listenPort;
+
+            this.threadMonitorStatus = new Thread(new ThreadStart(this.InternalPeriodicallyMonitorStatus));
+            threadMonitorStatus.IsBackground = true;
+            threadMonitorStatus.Start();
+            
+        }
+
+        public void Listen()
+        {
+            TcpListener listener;
+            listener = new TcpListener(IPAddress.Any, listenPort);
+            listener.Start();
+            Log.Info(Tag, string.Format("RPC Server started on port {0}", listenPort));
+
+            while (true)
+            {
+                try
+                {
+                    TcpClient tcpClient = listener.AcceptTcpClient();
+
+                    lock (sync)
+                    {
+                        var clientParam = new ClientConnection
+                        {
+                            TcpConnection = tcpClient,
+                            DataStream = tcpClient.GetStream(),
+                            HeartbeatCount = 0
+                        };
+
+                        listClients.Add(clientParam);
+
+                        HandleNewClientConnection(clientParam);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(Tag, "AcceptTcpClient exception:" + ex.Message);
+
+                    Thread.Sleep(100);
+                }
+            }
+
+        }
+
+        /// <summary>
+        /// 作为心跳信号的监控
+        /// </summary>
+        private void InternalPeriodicallyMonitorStatus()
+        {
+            while (true)
+            {
+                try
+                {
+                    List<ClientConnection> listClientParams = new List<ClientConnection>();
+                    lock (sync)
+                    {
+                        foreach (var o in this.listClients)
+                        {
+                            listClientParams.Add(o);
+                        }
+                    }
+
+                    //心跳信号超时计数加1
+                    foreach (var item in listClientParams)
+                    {
+                        item.HeartbeatCount = item.HeartbeatCount + 1;
+                    }
+
+                    //关闭连接
+                    foreach (var item in listClientParams)
+                    {
+                        if (!(item.HeartbeatCount < max_waiting_alive_msgs))
+                            HandleRemoveClientConnection(item, String.Format("Lost heartbeat over {0}s", max_waiting_alive_msgs));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(Tag, "InternalPeriodicallyMonitorStatus exception:" + ex.Message);
+                }
+                finally
+                {
+                    Thread.Sleep(1000);
+                }
+
+            }
+        }
+
+        private void HandleRemoveClientConnection(ClientConnection clientParam, string reason)
+        {
+            try
+            {
+                lock (sync)
+                {
+                    try
+                    {
+                        if (clientParam.DataStream != null)
+                        {
+                            clientParam.DataStream.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+
+                    try
+                    {
+                        if (clientParam.TcpConnection != null)
+                        {
+                            clientParam.TcpConnection.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+
+                    clientParam.DataStream = null;
+                    clientParam.TcpConnection = null;
+
+                    this.listClients.Remove(clientParam);
+                    Log.Info(Tag, String.Format("Remove client connection, reason:{0}, client num:{1}", reason, listClients.Count));
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(Tag, "HandleRemoveClientConnection exception:" + ex.Message);
+            }
+        }
+
+        private void HandleNewClientConnection(ClientConnection clientParam)
+        {
+            Log.Info(Tag, String.Format("Accept new client connection, client num:{0}", listClients.Count));
+
+            var thread = new Thread(new ParameterizedThreadStart(ThreadProcHanldeMessage));
+            thread.IsBackground = true;
+            thread.Start(clientParam);
+        }
+
+        /// <summary>
+        /// 处理各个客户端发送过来的消息
+        /// </summary>
+        private void ThreadProcHanldeMessage(object state)
+        {
+            ClientConnection clientParam = (ClientConnection)state;
+            try
+            {
+                NetworkStream stream = clientParam.DataStream;
+
+                int readBufferSize = 10240;
+                byte[] readBuffer = new byte[readBufferSize];
+                int singleRecBufferSize = 1024 * 1024 * 5;//5MB
+                byte[] singleRecBuffer = new byte[singleRecBufferSize];
+                int singleRecSetpLength = 0;
+                while (true)
+                {
+                    int readBytes = stream.Read(readBuffer, 0, readBufferSize);
+
+                    if (readBytes <= 0)
+                    {
+                        throw new Exception("Socket receiving length = 0");
+                    }
+
+                    if (singleRecSetpLength + readBytes > singleRecBufferSize)
+                    {
+                        throw new Exception("Socket receiving queue overflow");
+                    }
+
+                    Array.Copy(readBuffer, 0, singleRecBuffer, singleRecSetpLength, readBytes);
+                    singleRecSetpLength += readBytes;
+
+                    byte end = 4;
+
+                    int singleRecStart = 0;//开始点
+
+                    for (int i = singleRecStart; i < singleRecSetpLength; i++)
+                    {
+                        if (singleRecBuffer[i] == end)
+                        {
+                            if (i - singleRecStart > 0)
+                            {
+                                //处理消息
+                                if(singleRecSetpLength > 100240)
+                                    Log.Info(Tag, string.Format("Received a big data of {0} bytes from ADS client", singleRecSetpLength));
+                                string str
+                                    = Encoding.ASCII.GetString(singleRecBuffer, singleRecStart, i - singleRecStart);
+                               List<Parameter> jsonObj = Serialization2.XmlHelper.DeserializeXml<
+                                   List<Parameter>>(str);
+                                Dictionary<string, string> dic = new Dictionary<string, string>();
+                                foreach (Parameter p in jsonObj)
+                                {
+                                    dic[p.Key] = p.Value;
+                                }
+                                HandleRequest(clientParam, dic);
+                               
+                            }
+
+                            //重置
+                            singleRecSetpLength = 0;
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                HandleRemoveClientConnection(clientParam, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 这里是处理整条消息
+        /// </summary>
+        private void HandleRequest(ClientConnection clientParam, Dictionary<string, string> jsonObj)
+        {
+            try
+            {
+                string method = jsonObj["Method"];
+
+                ExecuteMethod(clientParam, method, jsonObj);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(Tag, "HandleRequest exception:" + ex.Message);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// 回复消息给调用者
+        /// </summary>
+        protected void SendReply(NetworkStream stream, bool isSuccess, string errCode, string[] nameArray, string[] valueArray)
+        {
+            if (!isSuccess)
+            {
+                Log.Error(Tag, string.Format("Reply error, {0}", errCode));
+            }
+
+            List<Parameter> jsonList
+                = new List<Parameter>();
+
+            jsonList.Add(new Parameter() { Key = "IsSucc", Value = isSuccess.ToString() });
+            jsonList.Add(new Parameter() { Key = "ErrorCode", Value = errCode == null ? "" : errCode });
+            
+            if (nameArray != null && valueArray != null)
+            {
+                for (int i = 0; i < nameArray.Length; i++)
+                {
+                    jsonList.Add(new Parameter() { Key = nameArray[i], Value = valueArray[i] });
+                }
+            }
+
+            string jsonStr = Serialization2.XmlHelper.SerializeToString(jsonList);
+
+            var bytes = Encoding.ASCII.GetBytes(jsonStr);
+
+            var buffer = new byte[bytes.Length + 1];
+            Array.Copy(bytes, buffer, bytes.Length);
+            buffer[bytes.Length] = 4;
+
+            stream.Write(buffer, 0, buffer.Length);
+            //对端在解析时，碰到0x04，认为一条消息结束，开始解析。但如果解析有异常则忽略该消息
+        }
+
+        /// <summary>
+        /// 这里是处理每个具体的方法调度
+        /// </summary>
+        protected virtual void ExecuteMethod(ClientConnection clientParam, string method, Dictionary<string, string> argsDic)
+        {
+            try
+            {
+                switch (method)
+                {
+                    case "Connect":
+                        {
+                            int port = int.Parse(argsDic["Port"]);
+                            if (clientParam.AdsConnection != null)
+                            {
+                                clientParam.AdsConnection.Close();
+                            }
+                            clientParam.AdsConnection = new TcAdsClient();
+
+                            clientParam.AdsConnection.Connect(port);
+
+                            SendReply(clientParam.DataStream, true, null, null, null);
+                        }
+                        break;
+                    case "CreateVariableHandle":
+                        {
+                            string name = argsDic["VariableName"];
+                            int vh = clientParam.AdsConnection.CreateVariableHandle(name);
+                            SendReply(clientParam.DataStream, true, null, new string[] { "VariableHandle" }, new string[] { vh.ToString() });
+                            
+                        }
+                        break;
+                    case "DeleteVariableHandle":
+                        {
+                            int vh = int.Parse(argsDic["VariableHandle"]);
+                            clientParam.AdsConnection.DeleteVariableHandle(vh);
+                            SendReply(clientParam.DataStream, true, null, null, null);
+                        }
+                        break;
+                    case "ReadSymbolInfo":
+                        {
+                            string name = argsDic["VariableName"];
+                            TcAdsClient client = clientParam.AdsConnection;
+                            ITcAdsSymbol ss = client.ReadSymbolInfo(name);
+                            object typeInfo = ss.GetType().GetProperty("DataType").GetValue(ss, null);
+                            AdsDatatypeId type= (AdsDatatypeId)typeInfo.GetType().GetProperty("DataTypeId").GetValue(typeInfo, null) ;
+                            SendReply(clientParam.DataStream, true, null, new string[]
+                            {
+                                "Comment",
+                               "DataType",
+                                "IndexGroup","IndexOffset","Name","Size","DataTypeName",
+                            }, new string[]
+                            {
+                                ss.Comment,
+                                ((int)type).ToString(),
+                                ss.IndexGroup.ToString(),
+                                ss.IndexOffset.ToString(),
+                                ss.Name,
+                                ss.Size.ToString(),
+                                type.ToString()
+                            });
+                        }
+                        break;
+                    case "WriteAnyByVariableHandle":
+                        {
+                            int vh = int.Parse(argsDic["VariableHandle"]);
+                            System.Type type = System.Type.GetType(argsDic["valueType"]);
+
+                            object obj = Serialization2.XmlHelper.DeserializeXmlAs(argsDic["value"], type);
+
+
+
+                            if (argsDic.ContainsKey("args"))
+                            {
+                                if (!string.IsNullOrEmpty(argsDic["args"]))
+                                {
+                                    int[] args = Serialization2.XmlHelper.DeserializeXml<int[]>(argsDic["args"]);
+                                    clientParam.AdsConnection.WriteAny(vh, obj, args);
+                                }
+                                else
+                                {
+                                    clientParam.AdsConnection.WriteAny(vh, obj, (int[])null);
+                                }
+                            }
+                            else
+                            {
+                                clientParam.AdsConnection.WriteAny(vh, obj);
+                            }
+
+
+                            SendReply(clientParam.DataStream, true, null, null, null);
+                        }
+                        break;
+                    case "ReadAnyByVariableHandle":
+                        {
+                            int varHandle = int.Parse(argsDic["VariableHandle"]);
+                            int readLength = int.Parse(argsDic["Size"]);
+                            using (AdsStream rdStream = new AdsStream(readLength))
+                            {
+                                clientParam.AdsConnection.Read(varHandle, rdStream);
+
+                                byte[] data = rdStream.ToArray();
+                                SendReply(clientParam.DataStream, true, null, new string[] { "Data" }, new string[] { System.Convert.ToBase64String(data) });
+                            }
+                        }
+                        break;
+                    case "ReadAnyByIndex":
+                        {
+                            long indexGroup = long.Parse(argsDic["IndexGroup"]);
+                            long indexOffset = long.Parse(argsDic["IndexOffset"]);
+                            int offset = int.Parse(argsDic["Offset"]);
+                            int length = int.Parse(argsDic["Length"]);
+                            using (AdsStream rdStream = new AdsStream(length))
+                            {
+                                clientParam.AdsConnection.Read(indexGroup,indexOffset, rdStream);
+
+                                byte[] data = rdStream.ToArray();
+                                SendReply(clientParam.DataStream, true, null, new string[] { "Data" }, new string[] { System.Convert.ToBase64String(data) });
+                            }
+                        }
+                        break;
+
+                    case "ReadWriteByIndex":
+                        {
+                            long indexGroup = long.Parse(argsDic["IndexGroup"]);
+                            long indexOffset = long.Parse(argsDic["IndexOffset"]);
+
+                            byte[] writingBytes = System.Convert.FromBase64String(argsDic["WritingBytes"]);
+                            int readingLength = int.Parse(argsDic["ReadingLength"]);
+                            using (AdsStream wrStream = new AdsStream(writingBytes))
+                            {
+                                using (AdsStream rdStream = new AdsStream(readingLength))
+                                {
+                                    clientParam.AdsConnection.ReadWrite(indexGroup, indexOffset,
+                                        rdStream, wrStream);
+
+                                    byte[] data = rdStream.ToArray();
+                                    SendReply(clientParam.DataStream, true, null, new string[] { "ReadingBytes" },
+                                        new string[] { System.Convert.ToBase64String(data) });
+
+                                }
+                            }
+                        }
+                        break;
+
+
+                    case "WriteSymbol":
+                        {
+                            try
+                            {
+                                string accessPath = argsDic["symbolPath"];
+                                System.Type type = System.Type.GetType(argsDic["valueType"]);
+                                object obj = Serialization2.XmlHelper.DeserializeXmlAs(argsDic["value"], type);
+                                bool reloadInfo = bool.Parse(argsDic["reloadInfo"]);
+
+                                clientParam.AdsConnection.WriteSymbol(accessPath, obj, reloadInfo);
+
+                                SendReply(clientParam.DataStream, true, "", null, null);
+                            }
+                            catch (Exception ex)
+                            {
+                                SendReply(clientParam.DataStream, false, ex.Message, null, null);
+                            }
+
+                        }
+                        break;
+
+
+                    case "Close":
+                        {
+                            SendReply(clientParam.DataStream, true, "", null, null);
+                        }
+                        break;
+
+                    //NOTE 心跳信号
+                    case "CheckAlive":
+                        {
+                            clientParam.HeartbeatCount = 0;
+                            SendReply(clientParam.DataStream, true, "", null, null);
+                        }
+                        break;
+
+
+                    default:
+                        SendReply(clientParam.DataStream, false, string.Format("Unknow method call: {0}", method), null, null);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                SendReply(clientParam.DataStream, false, ex.Message, null, null);
+            }
+            
+
+        }
+    }
+}
