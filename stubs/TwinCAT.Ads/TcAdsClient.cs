@@ -104,9 +104,7 @@ namespace TwinCAT.Ads
 
         private byte[] Area(long indexGroup)
         {
-            if (memory == null)
-                throw new InvalidOperationException("Not connected");
-
+            CheckConnected();
             lock (memory)
             {
                 byte[] area;
@@ -116,11 +114,16 @@ namespace TwinCAT.Ads
             }
         }
 
+        private void CheckConnected()
+        {
+            if (memory == null)
+                throw new InvalidOperationException("Not connected");
+        }
+
         private TcAdsSymbol FindSymbol(string name)
         {
             TcAdsSymbol symbol;
-            if (memory == null)
-                throw new InvalidOperationException("Not connected");
+            CheckConnected();
             if (!symbols.TryGetValue(name, out symbol))
                 throw new ArgumentException(string.Format("Symbol not found: {0}", name));
             return symbol;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Xunit;
 
 namespace AdsRouterApp.Tests
@@ -33,11 +34,12 @@ namespace AdsRouterApp.Tests
                 "Offset", "0", "Length", length.ToString())["Data"]);
         }
 
-        static void WriteByHandle(TestClient client, string handle, string valueType, string value, params string[] args)
+        static void WriteByHandle(TestClient client, string handle, string valueType, string value, string args = null)
         {
-            Assert.Equal("True", client.Call(args.Length == 0
-                ? new[] { "Method", "WriteAnyByVariableHandle", "VariableHandle", handle, "valueType", valueType, "value", value }
-                : new[] { "Method", "WriteAnyByVariableHandle", "VariableHandle", handle, "valueType", valueType, "value", value, "args", args[0] })["IsSucc"]);
+            var request = new List<string> { "Method", "WriteAnyByVariableHandle", "VariableHandle", handle, "valueType", valueType, "value", value };
+            if (args != null)
+                request.AddRange(new[] { "args", args });
+            Assert.Equal("True", client.Call(request.ToArray())["IsSucc"]);
         }
 
         [Fact]
