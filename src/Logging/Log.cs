@@ -25,8 +25,8 @@ namespace Logging
 
         public static void ErrorWithException(String Tag, String Str, Exception E)
         {
-            Console.WriteLine(String.Format("{0} [Err][{1}] {2}",
-                                                DateTime.Now.ToString("yyyy'/'MM'/'dd HH:mm:ss,fff"), Tag, Str));
+            Console.WriteLine(String.Format("{0} [Err][{1}] {2} {3}",
+                                                DateTime.Now.ToString("yyyy'/'MM'/'dd HH:mm:ss,fff"), Tag, Str, E));
         }
     }
 }

@@ -94,9 +94,12 @@ namespace RpcHosting
                     }
 
                     //心跳信号超时计数加1
-                    foreach (var item in listClientParams)
+                    lock (sync)
                     {
-                        item.HeartbeatCount = item.HeartbeatCount + 1;
+                        foreach (var item in listClientParams)
+                        {
+                            item.HeartbeatCount = item.HeartbeatCount + 1;
+                        }
                     }
 
                     //关闭连接
@@ -146,8 +149,20 @@ namespace RpcHosting
                     {
                     }
 
+                    try
+                    {
+                        if (clientParam.AdsConnection != null)
+                        {
+                            clientParam.AdsConnection.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+
                     clientParam.DataStream = null;
                     clientParam.TcpConnection = null;
+                    clientParam.AdsConnection = null;
 
                     this.listClients.Remove(clientParam);
                     Log.Info(Tag, String.Format("Remove client connection, reason:{0}, client num:{1}", reason, listClients.Count));
@@ -214,7 +229,7 @@ namespace RpcHosting
                                 if(singleRecSetpLength > 100240)
                                     Log.Info(Tag, string.Format("Received a big data of {0} bytes from ADS client", singleRecSetpLength));
                                 string str
-                                    = Encoding.ASCII.GetString(singleRecBuffer, singleRecStart, i - singleRecStart);
+                                    = Encoding.UTF8.GetString(singleRecBuffer, singleRecStart, i - singleRecStart);
                                List<Parameter> jsonObj = Serialization2.XmlHelper.DeserializeXml<
                                    List<Parameter>>(str);
                                 Dictionary<string, string> dic = new Dictionary<string, string>();
@@ -226,11 +241,14 @@ namespace RpcHosting
                                
                             }
 
-                            //重置
-                            singleRecSetpLength = 0;
-                            break;
+                            //下一条消息的开始点
+                            singleRecStart = i + 1;
                         }
                     }
+
+                    //未结束的消息移到缓冲区开头
+                    Array.Copy(singleRecBuffer, singleRecStart, singleRecBuffer, 0, singleRecSetpLength - singleRecStart);
+                    singleRecSetpLength -= singleRecStart;
                 }
             }
             catch (Exception ex)
@@ -283,7 +301,7 @@ namespace RpcHosting
 
             string jsonStr = Serialization2.XmlHelper.SerializeToString(jsonList);
 
-            var bytes = Encoding.ASCII.GetBytes(jsonStr);
+            var bytes = Encoding.UTF8.GetBytes(jsonStr);
 
             var buffer = new byte[bytes.Length + 1];
             Array.Copy(bytes, buffer, bytes.Length);
@@ -291,6 +309,16 @@ namespace RpcHosting
 
             stream.Write(buffer, 0, buffer.Length);
             //对端在解析时，碰到0x04，认为一条消息结束，开始解析。但如果解析有异常则忽略该消息
+        }
+
+        /// <summary>
+        /// 写入值的类型：基本类型、字符串及其数组
+        /// </summary>
+        private static bool IsPlcValueType(System.Type type)
+        {
+            while (type != null && type.IsArray)
+                type = type.GetElementType();
+            return type != null && (type.IsPrimitive || type == typeof(string));
         }
 
         /// <summary>
@@ -359,6 +387,8 @@ namespace RpcHosting
                         {
                             int vh = int.Parse(argsDic["VariableHandle"]);
                             System.Type type = System.Type.GetType(argsDic["valueType"]);
+                            if (!IsPlcValueType(type))
+                                throw new Exception(string.Format("Unsupported value type: {0}", argsDic["valueType"]));
 
                             object obj = Serialization2.XmlHelper.DeserializeXmlAs(argsDic["value"], type);
 
@@ -444,6 +474,8 @@ namespace RpcHosting
                             {
                                 string accessPath = argsDic["symbolPath"];
                                 System.Type type = System.Type.GetType(argsDic["valueType"]);
+                                if (!IsPlcValueType(type))
+                                    throw new Exception(string.Format("Unsupported value type: {0}", argsDic["valueType"]));
                                 object obj = Serialization2.XmlHelper.DeserializeXmlAs(argsDic["value"], type);
                                 bool reloadInfo = bool.Parse(argsDic["reloadInfo"]);
 
@@ -469,7 +501,10 @@ namespace RpcHosting
                     //NOTE 心跳信号
                     case "CheckAlive":
                         {
-                            clientParam.HeartbeatCount = 0;
+                            lock (sync)
+                            {
+                                clientParam.HeartbeatCount = 0;
+                            }
                             SendReply(clientParam.DataStream, true, "", null, null);
                         }
                         break;

@@ -88,6 +88,10 @@ namespace AdsRouterApp.Tests
                 string text = CreateHandle(client, "MAIN.sText");
                 WriteByHandle(client, text, "System.String", "<string>abcdef</string>", "<ArrayOfInt><int>3</int></ArrayOfInt>");
                 Assert.Equal(new byte[] { 97, 98, 99, 0, 0 }, ReadByHandle(client, text, 5));
+
+                var refused = client.Call("Method", "WriteAnyByVariableHandle", "VariableHandle", total,
+                    "valueType", "System.Collections.Generic.List`1[[System.Int32]]", "value", "<ArrayOfInt><int>1</int></ArrayOfInt>");
+                Assert.Equal("Unsupported value type: System.Collections.Generic.List`1[[System.Int32]]", refused["ErrorCode"]);
             }
         }
 

@@ -23,7 +23,7 @@ namespace AdsRouterApp.Tests
         }
 
         [Fact]
-        public void MessageSplitOverTwoWritesIsJoined()
+        public void MessagesAreFramedByTheEndByteAcrossWrites()
         {
             using (var client = new TestClient())
             {
@@ -31,6 +31,13 @@ namespace AdsRouterApp.Tests
                 Thread.Sleep(300);
                 var reply = client.Send("<Value>Foo</Value></Parameter></ArrayOfParameter>\u0004");
                 Assert.Equal("Unknow method call: Foo", reply["ErrorCode"]);
+
+                client.Write("<ArrayOfParameter><Parameter><Key>Method</Key><Value>A</Value></Parameter></ArrayOfParameter>\u0004"
+                    + "<ArrayOfParameter><Parameter><Key>Method</Key><Value>B</Value></Parameter></ArrayOfParameter>\u0004<ArrayOfParameter>");
+                Thread.Sleep(300);
+                Assert.Equal("Unknow method call: A", client.Send("<Parameter><Key>Method</Key><Value>C</Value></Parameter></ArrayOfParameter>\u0004")["ErrorCode"]);
+                Assert.Equal("Unknow method call: B", client.Send("")["ErrorCode"]);
+                Assert.Equal("Unknow method call: C", client.Send("")["ErrorCode"]);
             }
         }
 

@@ -27,6 +27,7 @@ namespace AdsRouterApp.Tests
                 try { tcp = new TcpClient("127.0.0.1", serverPort); }
                 catch (SocketException) when (attempt < 50) { Thread.Sleep(100); }
             }
+            tcp.ReceiveTimeout = 5000;
         }
 
         static int StartServer()
