@@ -312,13 +312,17 @@ namespace RpcHosting
         }
 
         /// <summary>
-        /// 写入值的类型：基本类型、字符串及其数组
+        /// 写入值的类型：只允许基本类型、字符串及其数组
         /// </summary>
-        private static bool IsPlcValueType(System.Type type)
+        private static System.Type GetPlcValueType(string typeName)
         {
-            while (type != null && type.IsArray)
-                type = type.GetElementType();
-            return type != null && (type.IsPrimitive || type == typeof(string));
+            System.Type type = System.Type.GetType(typeName);
+            System.Type element = type;
+            while (element != null && element.IsArray)
+                element = element.GetElementType();
+            if (element == null || !(element.IsPrimitive || element == typeof(string)))
+                throw new Exception(string.Format("Unsupported value type: {0}", typeName));
+            return type;
         }
 
         /// <summary>
@@ -386,9 +390,7 @@ namespace RpcHosting
                     case "WriteAnyByVariableHandle":
                         {
                             int vh = int.Parse(argsDic["VariableHandle"]);
-                            System.Type type = System.Type.GetType(argsDic["valueType"]);
-                            if (!IsPlcValueType(type))
-                                throw new Exception(string.Format("Unsupported value type: {0}", argsDic["valueType"]));
+                            System.Type type = GetPlcValueType(argsDic["valueType"]);
 
                             object obj = Serialization2.XmlHelper.DeserializeXmlAs(argsDic["value"], type);
 
@@ -473,9 +475,7 @@ namespace RpcHosting
                             try
                             {
                                 string accessPath = argsDic["symbolPath"];
-                                System.Type type = System.Type.GetType(argsDic["valueType"]);
-                                if (!IsPlcValueType(type))
-                                    throw new Exception(string.Format("Unsupported value type: {0}", argsDic["valueType"]));
+                                System.Type type = GetPlcValueType(argsDic["valueType"]);
                                 object obj = Serialization2.XmlHelper.DeserializeXmlAs(argsDic["value"], type);
                                 bool reloadInfo = bool.Parse(argsDic["reloadInfo"]);
 
