@@ -178,7 +178,7 @@ namespace RpcHosting
         {
             Log.Info(Tag, String.Format("Accept new client connection, client num:{0}", listClients.Count));
 
-            var thread = new Thread(new ParameterizedThreadStart(ThreadProcHanldeMessage));
+            var thread = new Thread(new ParameterizedThreadStart(ThreadProcHandleMessage));
             thread.IsBackground = true;
             thread.Start(clientParam);
         }
@@ -186,7 +186,7 @@ namespace RpcHosting
         /// <summary>
         /// 处理各个客户端发送过来的消息
         /// </summary>
-        private void ThreadProcHanldeMessage(object state)
+        private void ThreadProcHandleMessage(object state)
         {
             ClientConnection clientParam = (ClientConnection)state;
             try
@@ -197,7 +197,7 @@ namespace RpcHosting
                 byte[] readBuffer = new byte[readBufferSize];
                 int singleRecBufferSize = 1024 * 1024 * 5;//5MB
                 byte[] singleRecBuffer = new byte[singleRecBufferSize];
-                int singleRecSetpLength = 0;
+                int singleRecLength = 0;
                 while (true)
                 {
                     int readBytes = stream.Read(readBuffer, 0, readBufferSize);
@@ -207,33 +207,33 @@ namespace RpcHosting
                         throw new Exception("Socket receiving length = 0");
                     }
 
-                    if (singleRecSetpLength + readBytes > singleRecBufferSize)
+                    if (singleRecLength + readBytes > singleRecBufferSize)
                     {
                         throw new Exception("Socket receiving queue overflow");
                     }
 
-                    Array.Copy(readBuffer, 0, singleRecBuffer, singleRecSetpLength, readBytes);
-                    singleRecSetpLength += readBytes;
+                    Array.Copy(readBuffer, 0, singleRecBuffer, singleRecLength, readBytes);
+                    singleRecLength += readBytes;
 
                     byte end = 4;
 
                     int singleRecStart = 0;//开始点
 
-                    for (int i = singleRecStart; i < singleRecSetpLength; i++)
+                    for (int i = singleRecStart; i < singleRecLength; i++)
                     {
                         if (singleRecBuffer[i] == end)
                         {
                             if (i - singleRecStart > 0)
                             {
                                 //处理消息
-                                if(singleRecSetpLength > 100240)
-                                    Log.Info(Tag, string.Format("Received a big data of {0} bytes from ADS client", singleRecSetpLength));
+                                if(singleRecLength > 100240)
+                                    Log.Info(Tag, string.Format("Received a big data of {0} bytes from ADS client", singleRecLength));
                                 string str
                                     = Encoding.UTF8.GetString(singleRecBuffer, singleRecStart, i - singleRecStart);
-                               List<Parameter> jsonObj = Serialization2.XmlHelper.DeserializeXml<
+                               List<Parameter> parameters = Serialization2.XmlHelper.DeserializeXml<
                                    List<Parameter>>(str);
                                 Dictionary<string, string> dic = new Dictionary<string, string>();
-                                foreach (Parameter p in jsonObj)
+                                foreach (Parameter p in parameters)
                                 {
                                     dic[p.Key] = p.Value;
                                 }
@@ -247,8 +247,8 @@ namespace RpcHosting
                     }
 
                     //未结束的消息移到缓冲区开头
-                    Array.Copy(singleRecBuffer, singleRecStart, singleRecBuffer, 0, singleRecSetpLength - singleRecStart);
-                    singleRecSetpLength -= singleRecStart;
+                    Array.Copy(singleRecBuffer, singleRecStart, singleRecBuffer, 0, singleRecLength - singleRecStart);
+                    singleRecLength -= singleRecStart;
                 }
             }
             catch (Exception ex)
@@ -260,13 +260,13 @@ namespace RpcHosting
         /// <summary>
         /// 这里是处理整条消息
         /// </summary>
-        private void HandleRequest(ClientConnection clientParam, Dictionary<string, string> jsonObj)
+        private void HandleRequest(ClientConnection clientParam, Dictionary<string, string> argsDic)
         {
             try
             {
-                string method = jsonObj["Method"];
+                string method = argsDic["Method"];
 
-                ExecuteMethod(clientParam, method, jsonObj);
+                ExecuteMethod(clientParam, method, argsDic);
             }
             catch (Exception ex)
             {
@@ -285,23 +285,23 @@ namespace RpcHosting
                 Log.Error(Tag, string.Format("Reply error, {0}", errCode));
             }
 
-            List<Parameter> jsonList
+            List<Parameter> replyList
                 = new List<Parameter>();
 
-            jsonList.Add(new Parameter() { Key = "IsSucc", Value = isSuccess.ToString() });
-            jsonList.Add(new Parameter() { Key = "ErrorCode", Value = errCode == null ? "" : errCode });
+            replyList.Add(new Parameter() { Key = "IsSucc", Value = isSuccess.ToString() });
+            replyList.Add(new Parameter() { Key = "ErrorCode", Value = errCode == null ? "" : errCode });
             
             if (nameArray != null && valueArray != null)
             {
                 for (int i = 0; i < nameArray.Length; i++)
                 {
-                    jsonList.Add(new Parameter() { Key = nameArray[i], Value = valueArray[i] });
+                    replyList.Add(new Parameter() { Key = nameArray[i], Value = valueArray[i] });
                 }
             }
 
-            string jsonStr = Serialization2.XmlHelper.SerializeToString(jsonList);
+            string xmlStr = Serialization2.XmlHelper.SerializeToString(replyList);
 
-            var bytes = Encoding.UTF8.GetBytes(jsonStr);
+            var bytes = Encoding.UTF8.GetBytes(xmlStr);
 
             var buffer = new byte[bytes.Length + 1];
             Array.Copy(bytes, buffer, bytes.Length);
@@ -367,8 +367,8 @@ namespace RpcHosting
                         {
                             string name = argsDic["VariableName"];
                             TcAdsClient client = clientParam.AdsConnection;
-                            ITcAdsSymbol ss = client.ReadSymbolInfo(name);
-                            object typeInfo = ss.GetType().GetProperty("DataType").GetValue(ss, null);
+                            ITcAdsSymbol symbol = client.ReadSymbolInfo(name);
+                            object typeInfo = symbol.GetType().GetProperty("DataType").GetValue(symbol, null);
                             AdsDatatypeId type= (AdsDatatypeId)typeInfo.GetType().GetProperty("DataTypeId").GetValue(typeInfo, null) ;
                             SendReply(clientParam.DataStream, true, null, new string[]
                             {
@@ -377,12 +377,12 @@ namespace RpcHosting
                                 "IndexGroup","IndexOffset","Name","Size","DataTypeName",
                             }, new string[]
                             {
-                                ss.Comment,
+                                symbol.Comment,
                                 ((int)type).ToString(),
-                                ss.IndexGroup.ToString(),
-                                ss.IndexOffset.ToString(),
-                                ss.Name,
-                                ss.Size.ToString(),
+                                symbol.IndexGroup.ToString(),
+                                symbol.IndexOffset.ToString(),
+                                symbol.Name,
+                                symbol.Size.ToString(),
                                 type.ToString()
                             });
                         }
