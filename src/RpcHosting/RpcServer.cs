@@ -366,8 +366,7 @@ namespace RpcHosting
                     case "ReadSymbolInfo":
                         {
                             string name = argsDic["VariableName"];
-                            TcAdsClient client = clientParam.AdsConnection;
-                            ITcAdsSymbol symbol = client.ReadSymbolInfo(name);
+                            ITcAdsSymbol symbol = clientParam.AdsConnection.ReadSymbolInfo(name);
                             object typeInfo = symbol.GetType().GetProperty("DataType").GetValue(symbol, null);
                             AdsDatatypeId type= (AdsDatatypeId)typeInfo.GetType().GetProperty("DataTypeId").GetValue(typeInfo, null) ;
                             SendReply(clientParam.DataStream, true, null, new string[]
@@ -405,7 +404,7 @@ namespace RpcHosting
                                 }
                                 else
                                 {
-                                    clientParam.AdsConnection.WriteAny(vh, obj, (int[])null);
+                                    clientParam.AdsConnection.WriteAny(vh, obj, null);
                                 }
                             }
                             else

@@ -44,8 +44,7 @@ namespace Serialization2
                 doc.LoadXml(xml);
                 doc.Save(ms);
                 ms.Seek(0, SeekOrigin.Begin);
-                T t = (T)XmlHelper.DeserializeFromStream(ms, type);
-                return t;
+                return (T)XmlHelper.DeserializeFromStream(ms, type);
             }
         }
 
@@ -61,8 +60,7 @@ namespace Serialization2
                 doc.LoadXml(xml);
                 doc.Save(ms);
                 ms.Seek(0, SeekOrigin.Begin);
-                object t = XmlHelper.DeserializeFromStream(ms, type);
-                return t;
+                return XmlHelper.DeserializeFromStream(ms, type);
             }
         }
 
@@ -72,8 +70,7 @@ namespace Serialization2
         public static object DeserializeFromStream(Stream stream, Type type)
         {
             XmlSerializer mySerializer = new XmlSerializer(type);
-            object t = mySerializer.Deserialize(stream);
-            return t;
+            return mySerializer.Deserialize(stream);
         }
     }
 }

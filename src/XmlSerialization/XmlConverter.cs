@@ -65,8 +65,7 @@ namespace XmlSerialization
                 // before the serializer runs.
                 doc.Save(xmlStream);
                 xmlStream.Seek(0, SeekOrigin.Begin);
-                T result = (T)DeserializeFromStream(xmlStream, type);
-                return result;
+                return (T)DeserializeFromStream(xmlStream, type);
             }
         }
 
@@ -88,8 +87,7 @@ namespace XmlSerialization
                 doc.LoadXml(xml);
                 doc.Save(x);
                 x.Seek(0, SeekOrigin.Begin);
-                object result = DeserializeFromStream(x, type);
-                return result;
+                return DeserializeFromStream(x, type);
             }
         }
 
@@ -104,8 +102,7 @@ namespace XmlSerialization
             // The stream is read from its current position and left open for the caller to
             // dispose.
             var xs = new XmlSerializer(t);
-            object value = xs.Deserialize(s);
-            return value;
+            return xs.Deserialize(s);
         }
     }
 }
