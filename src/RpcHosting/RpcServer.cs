@@ -91,11 +91,8 @@ namespace RpcHosting
                         {
                             listClientParams.Add(o);
                         }
-                    }
 
-                    //心跳信号超时计数加1
-                    lock (sync)
-                    {
+                        //心跳信号超时计数加1
                         foreach (var item in listClientParams)
                         {
                             item.HeartbeatCount = item.HeartbeatCount + 1;
